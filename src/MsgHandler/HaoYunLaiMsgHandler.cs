@@ -303,6 +303,7 @@ namespace Socket.MsgHandler
         /// </summary>
         public void quitLogin()
         {
+            ExitLogin();
         }
 
         private void ReceiveVersion(string data)

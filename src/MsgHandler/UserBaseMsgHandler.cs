@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using Socket.SocketBase;
+using Socket.Server;
 using Socket.Tools;
 using System;
 using System.Collections.Generic;
@@ -408,6 +409,14 @@ namespace Socket.MsgHandler
             UserLeftTime();
         }
 
+        /// <summary>
+        /// 积分变动，刷新会员时间
+        /// </summary>
+        private void ReceiveReturnIntegral(string data)
+        {
+            UserLeftTime();
+        }
+
         private void ReceiveAdvertisement(string data)
         {
            var adverts=Json<DataPackRecive.StartAdvertising>(data);
@@ -435,6 +444,16 @@ namespace Socket.MsgHandler
 
 
         protected virtual void LoginSuccessful() { }
+
+        /// <summary>
+        /// 充值成功后，到期用户重新获取数据
+        /// </summary>
+        protected virtual void OverdueUserRecharge() { }
+
+        /// <summary>
+        /// 断线重连后重新获取最新奖期
+        /// </summary>
+        protected virtual void ConnetNewPlay() { }
 
         private void RefUserRemainingTime(bool loop = true)
         {

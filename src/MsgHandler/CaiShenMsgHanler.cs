@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+
+namespace Socket.MsgHandler
+{
+    public class CaiShenMsgHanler : HaoYunLaiMsgHandler
+    {
+        /// <summary>
+        /// 权限列表
+        /// </summary>
+        public List<DataPackRecive.Power> PowerList;
+
+        /// <summary>
+        /// 权限
+        /// </summary>
+        public int? Power;
+
+        /// <summary>
+        /// 是否没有QQ群
+        /// </summary>
+        public bool NoQun;
+
+        public CaiShenMsgHanler(string uri, int prot, string softId, SocketBase.IMsgBox msgBox, string splitStr = "&sup;") : base(uri, prot, softId, msgBox, splitStr)
+        {
+        }
+    }
+}
