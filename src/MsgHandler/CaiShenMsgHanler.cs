@@ -2,6 +2,9 @@ using System.Collections.Generic;
 
 namespace Socket.MsgHandler
 {
+    /// <summary>
+    /// 登录时收到的权限与QQ群信息
+    /// </summary>
     public class CaiShenMsgHanler : HaoYunLaiMsgHandler
     {
         /// <summary>

@@ -255,7 +255,7 @@ namespace Stub.Server
                     new Thread(() => Read(conn)) { IsBackground = true }.Start();
                 }
             }
-            catch (SocketException)
+            catch (Exception e) when (e is SocketException || e is ObjectDisposedException)
             {
             }
         }
@@ -289,7 +289,7 @@ namespace Stub.Server
                     }
                 }
             }
-            catch (IOException)
+            catch (Exception e) when (e is IOException || e is ObjectDisposedException)
             {
             }
             lock (_lock) _conns.Remove(conn);
