@@ -26,7 +26,6 @@ namespace Socket.SocketBase
         private readonly string _splitStr;
         private readonly TcpClient _client;
         private readonly NetworkStream _stream;
-        private readonly Thread _threadRead;
         private readonly object _sendLock = new object();
 
         /// <summary>
@@ -48,10 +47,10 @@ namespace Socket.SocketBase
                 throw new SockQuitException($"无法连接服务器 {uri}:{prot}", ex);
             }
             _stream = _client.GetStream();
-            _threadRead = new Thread(Read);
-            _threadRead.IsBackground = true;
-            _threadRead.Name = "接收线程";
-            _threadRead.Start();
+            var threadRead = new Thread(Read);
+            threadRead.IsBackground = true;
+            threadRead.Name = "接收线程";
+            threadRead.Start();
         }
 
         /// <summary>
@@ -84,21 +83,19 @@ namespace Socket.SocketBase
         {
             var reader = new StreamReader(_stream, new UTF8Encoding(false));
             var buffer = new char[4096];
-            var received = new StringBuilder();
+            var text = "";
             try
             {
                 int count;
                 while ((count = reader.Read(buffer, 0, buffer.Length)) > 0)
                 {
-                    received.Append(buffer, 0, count);
-                    var text = received.ToString();
+                    text += new string(buffer, 0, count);
                     int end;
                     while ((end = text.IndexOf(_splitStr, StringComparison.Ordinal)) >= 0)
                     {
                         Dispatch(text.Substring(0, end));
                         text = text.Substring(end + _splitStr.Length);
                     }
-                    received.Clear().Append(text);
                 }
             }
             catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException || ex is SocketException)
