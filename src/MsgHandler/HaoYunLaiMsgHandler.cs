@@ -172,6 +172,7 @@ namespace Socket.MsgHandler
         {
             this._server.newPlay(lotteryId);
             this._server.historyPlay(lotteryId);
+            timer?.Dispose();
             timer = new System.Timers.Timer();
             timer.Elapsed += Timer_Elapsed;
             timer.Interval = 1000;

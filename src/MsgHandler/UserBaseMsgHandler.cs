@@ -558,7 +558,7 @@ namespace Socket.MsgHandler
         public static  string MD5(string text)
         {
             System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create();
-            byte[] originBytes = ASCIIEncoding.ASCII.GetBytes(text);
+            byte[] originBytes = Encoding.UTF8.GetBytes(text);
             byte[] encodedBytes = md5.ComputeHash(originBytes);
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < encodedBytes.Length; i++)

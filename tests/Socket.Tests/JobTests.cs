@@ -27,6 +27,7 @@ namespace Socket.Tests
             Assert.Equal(new[] { 1, 2 }, handler.PowerList.Select(p => p.val));
             Assert.Equal(1, handler.Power);
             Assert.True(handler.NoQun);
+            Assert.NotEqual(ClientId("101", "张伟01"), ClientId("101", "王芳01")); // 中文用户名各有自己的 MQTT 客户端ID
 
             var other = Handler();
             var logged = false;
