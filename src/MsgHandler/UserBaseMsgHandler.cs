@@ -19,13 +19,13 @@ namespace Socket.MsgHandler
         private Thread threadRefRemainingTime;
         private Thread threadHead;
         protected string _UserName;
-        private TimeSpan _ReminingTime;
+        private TimeSpan _RemainingTime;
         bool threadExit;
         internal ServerApi _server;
         private System.Threading.Timer HeartTimer;
         public bool HeartBeatRetrun;
 
-        bool _headReconnet;
+        bool _headReconnect;
         public string code;
         internal string ClientId;
         internal string AliToken;
@@ -60,7 +60,7 @@ namespace Socket.MsgHandler
         /// <summary>
         /// 获取 集成万联剩余时间
         /// </summary>
-        public string StrReTime { get { return TimeTools.RemainingTimeShow(_ReminingTime); } }
+        public string StrReTime { get { return TimeTools.RemainingTimeShow(_RemainingTime); } }
 
 
 
@@ -277,9 +277,9 @@ namespace Socket.MsgHandler
                 threadHead.Name = "心跳线程";
                 threadHead.Start();
 
-                if (_headReconnet)
+                if (_headReconnect)
                 {
-                    _headReconnet = false;
+                    _headReconnect = false;
                     Console.WriteLine("connet 重连成功！");
                     return;
                 }
@@ -308,7 +308,7 @@ namespace Socket.MsgHandler
             }
         }
 
-        private void RefMenberTime(string data)
+        private void RefMemberTime(string data)
         {
             try
             {
@@ -468,10 +468,10 @@ namespace Socket.MsgHandler
                 if (_ExpiryTime < Now)
                 {
                     UserExpiration();
-                    System.Threading.Thread.Sleep(10000);
+                    Thread.Sleep(10000);
                 }
 
-                _ReminingTime = _ExpiryTime - Now;
+                _RemainingTime = _ExpiryTime - Now;
             } while (loop);
         }
 
@@ -530,7 +530,7 @@ namespace Socket.MsgHandler
                     {
                         _server = new ServerApi(_uri, _prot, _softId, this, _msgbox, _splitStr);
                     }
-                    catch (Socket.SocketBase.SockQuitException ex)
+                    catch (SockQuitException)
                     {
                         continue;
                     }
@@ -539,12 +539,12 @@ namespace Socket.MsgHandler
             }
 
             _server.eventQuitLogin += ExitLogin;
-            _headReconnet = true;
+            _headReconnect = true;
 
             _server.Login(_UserName, _password);
 
 
-            System.Threading.Thread.Sleep(2000);
+            Thread.Sleep(2000);
 
 
             ConnetNewPlay();
