@@ -85,7 +85,7 @@ namespace Socket.MsgHandler
         public event Action<List<Softad>> EventSoftAdLoadComPlention;
         public event Action<CustomerServiceQQ> EventCustomerServiceQQLoadComPlention;
         private System.Timers.Timer timer;
-        private System.TimeSpan _nextPlanLeftTime;
+        private TimeSpan _nextPlanLeftTime;
         private DateTime _nextPlan;
         public string NextPlanLeftTime { get => TimeTools.LotteryTime(_nextPlanLeftTime); }
         public string softID;
@@ -98,7 +98,7 @@ namespace Socket.MsgHandler
         public HaoYunLaiMsgHandler(string uri, int prot, string softId, IMsgBox msgBox, string splitStr = "&sup;") : base(uri, prot, softId, msgBox, splitStr)
         {
             softID = softId;
-            connRead.CommLineEvent += client_recvMsg;
+            connRead.CommLineEvent += ReceiveMqttMessage;
         }
 
    
@@ -364,14 +364,14 @@ namespace Socket.MsgHandler
             }
         }
 
-        private void client_recvMsg(string topic, string commLine)
+        private void ReceiveMqttMessage(string topic, string commLine)
         {
-            var strr = topic.Split('/');
+            var topicLevels = topic.Split('/');
 
-            switch (strr[1])
+            switch (topicLevels[1])
             {
                 case "p2p":
-                    ReceivesNewPlans(commLine);
+                    ReceiveNewPlans(commLine);
                     break;
                 case "tokenExpireNotice":
                     GetMQTTToken();
@@ -379,7 +379,7 @@ namespace Socket.MsgHandler
                     return;
             }
 
-            switch (strr[2])
+            switch (topicLevels[2])
             {
                 case "lottery":
                     NewLotteryNum(commLine);
@@ -393,8 +393,7 @@ namespace Socket.MsgHandler
 
         private void ReceiveGetMQTTToken(string data)
         {
-            var str=JObject.Parse(data)["aliToken"].ToString();
-            connRead.ReConnect(str);
+            connRead.ReConnect(JObject.Parse(data)["aliToken"].ToString());
         }
 
         private void NewLotteryNum(string commLine)
@@ -414,7 +413,7 @@ namespace Socket.MsgHandler
             this.GetPlanResult(Phasecount, Planner,AllDay);
         }
 
-        private void ReceivesNewPlans(string commLine)
+        private void ReceiveNewPlans(string commLine)
         {
             var temp = JsonConvert.DeserializeObject<PlanResultData>(commLine.Substring(commLine.IndexOf(' ')));
             if (PlanName.Count == 1)
@@ -476,7 +475,7 @@ namespace Socket.MsgHandler
         /// <summary>
         /// 接收历史计划返回json
         /// </summary>
-        /// <param name="data">jso字符串</param>
+        /// <param name="data">json字符串</param>
         private void ReceiveHistoryPlay(string data)
         {
 
