@@ -82,11 +82,11 @@ namespace Socket.MsgHandler
 
         protected override void ReceiveLogin(string data)
         {
-            var array = Json<DataPackRecive.Login301>(data);
-            PowerList = array.powerList;
-            Power = array.power;
-            token = array.token;
-            NoQun = !array.qun;
+            var loginData = Json<DataPackRecive.Login301>(data);
+            PowerList = loginData.powerList;
+            Power = loginData.power;
+            token = loginData.token;
+            NoQun = !loginData.qun;
             base.ReceiveLogin(data);
         }
 
@@ -107,7 +107,7 @@ namespace Socket.MsgHandler
 
 
 
-        public void GetPopularityData()//获取数据体验度
+        public void GetPopularityData()//获取人气榜
         {
             _server.PopularityData();
         }
