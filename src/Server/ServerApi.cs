@@ -848,7 +848,7 @@ namespace Socket.Server
         }
 
         /// <summary>
-        /// 发送消息重重载
+        /// 发送消息重载
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="order"></param>
@@ -870,13 +870,13 @@ namespace Socket.Server
 
         public static string MD5(string text)
         {
-            byte[] resul = System.Security.Cryptography.MD5.Create().ComputeHash(System.Text.Encoding.ASCII.GetBytes(text));
-            StringBuilder a = new StringBuilder();
-            for (int i = 0; i < resul.Length; i++)
+            byte[] hash = System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.ASCII.GetBytes(text));
+            StringBuilder sb = new StringBuilder();
+            for (int i = 0; i < hash.Length; i++)
             {
-                a.AppendFormat("{0:x2}", resul[i]);
+                sb.AppendFormat("{0:x2}", hash[i]);
             }
-            return a.ToString();
+            return sb.ToString();
         }
     }
 }
