@@ -22,7 +22,7 @@ namespace Socket.MsgHandler
         /// </summary>
         public bool NoQun;
 
-        public CaiShenMsgHanler(string uri, int prot, string softId, SocketBase.IMsgBox msgBox, string splitStr = "&sup;") : base(uri, prot, softId, msgBox, splitStr)
+        public CaiShenMsgHanler(string uri, int port, string softId, SocketBase.IMsgBox msgBox, string splitStr = "&sup;") : base(uri, port, softId, msgBox, splitStr)
         {
         }
     }

@@ -8,7 +8,7 @@ namespace Socket.MsgHandler
 
         public string token;
 
-        public CaldeToMsgHandler(string uri, int prot, string softId, SocketBase.IMsgBox msgBox, string splitStr = "&sup;") : base(uri, prot, softId, msgBox, splitStr)
+        public CaldeToMsgHandler(string uri, int port, string softId, SocketBase.IMsgBox msgBox, string splitStr = "&sup;") : base(uri, port, softId, msgBox, splitStr)
         {
 
         }

@@ -95,7 +95,7 @@ namespace Socket.MsgHandler
         public bool AllDay;
 
 
-        public HaoYunLaiMsgHandler(string uri, int prot, string softId, IMsgBox msgBox, string splitStr = "&sup;") : base(uri, prot, softId, msgBox, splitStr)
+        public HaoYunLaiMsgHandler(string uri, int port, string softId, IMsgBox msgBox, string splitStr = "&sup;") : base(uri, port, softId, msgBox, splitStr)
         {
             softID = softId;
             connRead.CommLineEvent += ReceiveMqttMessage;

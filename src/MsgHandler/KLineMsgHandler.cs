@@ -6,7 +6,7 @@ namespace Socket.MsgHandler
 {
    public class KLineMsgHandler: CaldeToMsgHandler
     {
-        public KLineMsgHandler(string uri, int prot, string softId, IMsgBox msgBox, string splitStr = "&sup;") : base(uri, prot, softId, msgBox, splitStr)
+        public KLineMsgHandler(string uri, int port, string softId, IMsgBox msgBox, string splitStr = "&sup;") : base(uri, port, softId, msgBox, splitStr)
         {
         }
 

@@ -30,7 +30,7 @@ namespace Socket.MsgHandler
         internal string ClientId;
         internal string AliToken;
         private string _uri;
-        private int _prot;
+        private int _port;
         private string _softId;
         private string _splitStr;
         protected IMsgBox _msgbox;
@@ -67,13 +67,13 @@ namespace Socket.MsgHandler
 
         #endregion
 
-        public UserBaseMsgHandler(string uri, int prot, string softId, IMsgBox msgBox, string splitStr = "&sup;")
+        public UserBaseMsgHandler(string uri, int port, string softId, IMsgBox msgBox, string splitStr = "&sup;")
         {
-            _server = new ServerApi(uri, prot, softId, this, msgBox, splitStr);
+            _server = new ServerApi(uri, port, softId, this, msgBox, splitStr);
             _msgbox = msgBox;
             _splitStr = splitStr;
             _softId = softId;
-            _prot = prot;
+            _port = port;
             _uri = uri;
 
 
@@ -528,7 +528,7 @@ namespace Socket.MsgHandler
                     Thread.Sleep(100);
                     try
                     {
-                        _server = new ServerApi(_uri, _prot, _softId, this, _msgbox, _splitStr);
+                        _server = new ServerApi(_uri, _port, _softId, this, _msgbox, _splitStr);
                     }
                     catch (SockQuitException)
                     {

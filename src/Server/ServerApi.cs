@@ -10,7 +10,7 @@ namespace Socket.Server
     internal class ServerApi : SocketHandler
     {
         protected string softId;
-        public ServerApi(string uri, int prot, string softId, IMsgHandler msgHandler, IMsgBox msgBox, string splitStr = "&sup;") : base(uri, prot, msgHandler, msgBox, splitStr)
+        public ServerApi(string uri, int port, string softId, IMsgHandler msgHandler, IMsgBox msgBox, string splitStr = "&sup;") : base(uri, port, msgHandler, msgBox, splitStr)
         {
             this.softId = softId;
         }

@@ -33,18 +33,18 @@ namespace Socket.SocketBase
         /// </summary>
         public event Action eventQuitLogin;
 
-        public SocketHandler(string uri, int prot, IMsgHandler msgHandler, IMsgBox msgBox, string splitStr)
+        public SocketHandler(string uri, int port, IMsgHandler msgHandler, IMsgBox msgBox, string splitStr)
         {
             _msgHandler = msgHandler;
             _msgBox = msgBox;
             _splitStr = splitStr;
             try
             {
-                _client = new TcpClient(uri, prot);
+                _client = new TcpClient(uri, port);
             }
             catch (SocketException ex)
             {
-                throw new SockQuitException($"无法连接服务器 {uri}:{prot}", ex);
+                throw new SockQuitException($"无法连接服务器 {uri}:{port}", ex);
             }
             _stream = _client.GetStream();
             var threadRead = new Thread(Read);
