@@ -17,7 +17,7 @@ namespace Socket.MsgHandler
         private DateTime _NowServerTime;
         protected TimeSpan _ServerTimeAndLocalTimeDifference;
         private Thread threadRefRemainingTime;
-        private Thread threadHead;
+        private Thread threadHeartbeat;
         protected string _UserName;
         private TimeSpan _RemainingTime;
         bool threadExit;
@@ -25,7 +25,7 @@ namespace Socket.MsgHandler
         private System.Threading.Timer HeartTimer;
         public bool HeartBeatRetrun;
 
-        bool _headReconnect;
+        bool _heartbeatReconnect;
         public string code;
         internal string ClientId;
         internal string AliToken;
@@ -269,17 +269,17 @@ namespace Socket.MsgHandler
                     connRead.Connect(AliToken, false);
                 }
 
-                threadHead = new Thread(() =>
+                threadHeartbeat = new Thread(() =>
                 {
-                    Head();
+                    Heartbeat();
                 });
-                threadHead.IsBackground = true;
-                threadHead.Name = "心跳线程";
-                threadHead.Start();
+                threadHeartbeat.IsBackground = true;
+                threadHeartbeat.Name = "心跳线程";
+                threadHeartbeat.Start();
 
-                if (_headReconnect)
+                if (_heartbeatReconnect)
                 {
-                    _headReconnect = false;
+                    _heartbeatReconnect = false;
                     Console.WriteLine("connet 重连成功！");
                     return;
                 }
@@ -508,7 +508,7 @@ namespace Socket.MsgHandler
             evnetUserDueHandle?.Invoke();
         }
 
-        private  void Head()
+        private  void Heartbeat()
         {
 
             while(true)
@@ -539,7 +539,7 @@ namespace Socket.MsgHandler
             }
 
             _server.eventQuitLogin += ExitLogin;
-            _headReconnect = true;
+            _heartbeatReconnect = true;
 
             _server.Login(_UserName, _password);
 
